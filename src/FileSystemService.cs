@@ -24,10 +24,9 @@ public class FileSystemService
 
     public Task<string> WriteFileAsync(string path, string content)
     {
-        // A bare file name gives an empty directory, not null; CreateDirectory then throws, so
-        // callers should pass full paths.
+        // A bare file name gives an empty directory, which needs no creating.
         var dir = Path.GetDirectoryName(path);
-        if (dir is not null)
+        if (!string.IsNullOrEmpty(dir))
             Directory.CreateDirectory(dir);
 
         File.WriteAllText(path, content, Encoding.UTF8);
@@ -40,8 +39,7 @@ public class FileSystemService
             return Task.FromResult($"Error: Directory not found: {path}");
 
         var sb = new StringBuilder();
-        // Kept at TopDirectoryOnly, so the recursive flag has no effect on the listing.
-        var searchOption = SearchOption.TopDirectoryOnly;
+        var searchOption = recursive ? SearchOption.AllDirectories : SearchOption.TopDirectoryOnly;
 
         foreach (var dir in Directory.GetDirectories(path, "*", searchOption))
             sb.AppendLine($"[DIR]  {Path.GetFileName(dir)}/");
@@ -81,7 +79,7 @@ public class FileSystemService
         if (File.Exists(source))
         {
             var destDir = Path.GetDirectoryName(destination);
-            if (destDir is not null)
+            if (!string.IsNullOrEmpty(destDir))
                 Directory.CreateDirectory(destDir);
 
             // Overwrites an existing destination file.
@@ -102,7 +100,7 @@ public class FileSystemService
         if (File.Exists(source))
         {
             var destDir = Path.GetDirectoryName(destination);
-            if (destDir is not null) Directory.CreateDirectory(destDir);
+            if (!string.IsNullOrEmpty(destDir)) Directory.CreateDirectory(destDir);
             // Overwrite is true for files, but Directory.Move below throws when the destination
             // already exists.
             File.Move(source, destination, true);

@@ -206,7 +206,7 @@ public static class ServiceIpcClient
             // invalidate RootElement.
             return doc.RootElement.Clone();
         }
-        catch (TimeoutException) { return null; }
+        catch (System.TimeoutException) { return null; }
         catch (IOException) { return null; }     // pipe was busy / not listening
         catch (UnauthorizedAccessException ex) { LogService.Warn("[svc-ipc] " + cmd + ": pipe ACL denied: " + ex.Message); return null; }
         catch (Exception ex)
