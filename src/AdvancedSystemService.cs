@@ -89,7 +89,7 @@ public class AdvancedSystemService
             'Registry (HKLM Run):'
             Get-ItemProperty 'HKLM:\Software\Microsoft\Windows\CurrentVersion\Run' 2>$null | Select-Object * -ExcludeProperty PS* | Format-List | Out-String
             'Startup Folder:'
-            Get-ChildItem '$env:APPDATA\Microsoft\Windows\Start Menu\Programs\Startup' 2>$null | Select-Object Name | Out-String
+            Get-ChildItem ""$env:APPDATA\Microsoft\Windows\Start Menu\Programs\Startup"" 2>$null | Select-Object Name | Out-String
             'Task Scheduler (logon triggers):'
             Get-ScheduledTask | Where-Object { $_.Triggers -match 'Logon' -and $_.State -ne 'Disabled' } | Select-Object TaskName, State | Format-Table -AutoSize | Out-String
         ");
