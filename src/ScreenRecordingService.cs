@@ -28,8 +28,9 @@ public class ScreenRecordingService
                 $"recording_{DateTime.Now:yyyyMMdd_HHmmss}.mp4");
 
             var dir = Path.GetDirectoryName(_currentOutputPath);
-            // GetDirectoryName returns null for a root path, hence the null check before creating.
-            if (dir != null && !Directory.Exists(dir))
+            // GetDirectoryName returns null for a root path and "" for a bare file name; neither
+            // needs creating.
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
 
             // Stdin is redirected so StopScreenRecordingAsync can send ffmpeg its quit key;
@@ -115,7 +116,7 @@ public class ScreenRecordingService
                 $"capture_{DateTime.Now:yyyyMMdd_HHmmss}.gif");
 
             var dir = Path.GetDirectoryName(outputPath);
-            if (dir != null && !Directory.Exists(dir))
+            if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
                 Directory.CreateDirectory(dir);
 
             var psi = new ProcessStartInfo("ffmpeg")

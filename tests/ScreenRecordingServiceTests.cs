@@ -1,0 +1,41 @@
+namespace CoreControl.Tests;
+
+/// <summary>Runs Debian's ffmpeg through stubs/ffmpeg, which stands in for the desktop grab.</summary>
+public class ScreenRecordingServiceTests
+{
+    private readonly ScreenRecordingService _screen = new();
+    private readonly string _dir = TestSetup.NewDir();
+
+    [Fact]
+    public async Task RecordsUntilStoppedAndRefusesASecondStart()
+    {
+        var output = Path.Combine(_dir, "videos", "clip.mp4");
+        Assert.StartsWith($"Screen recording started. Output: {output}", await _screen.StartScreenRecordingAsync(output));
+        Assert.Equal("Error: A recording is already in progress. Stop it first.", await _screen.StartScreenRecordingAsync(output));
+        await Task.Delay(2000);
+
+        Assert.StartsWith($"Recording saved: {output} (", await _screen.StopScreenRecordingAsync());
+        Assert.True(new FileInfo(output).Length > 0);
+        Assert.Equal("Error: No active recording to stop.", await _screen.StopScreenRecordingAsync());
+    }
+
+    [Fact]
+    public async Task CapturesAGifUnderABareFileName()
+    {
+        var previous = Directory.GetCurrentDirectory();
+        Directory.SetCurrentDirectory(_dir);
+        try
+        {
+            Assert.StartsWith("GIF captured: capture.gif (", await _screen.CaptureGifAsync(1, "capture.gif"));
+            Assert.True(File.Exists(Path.Combine(_dir, "capture.gif")));
+        }
+        finally { Directory.SetCurrentDirectory(previous); }
+    }
+
+    [Fact]
+    public async Task TextToSpeechScriptRunsToItsEnd()
+    {
+        // The Windows speech engine is absent here; the script's own closing line still comes back.
+        Assert.Equal("Speech completed.", await _screen.TextToSpeechAsync("it's \"quoted\" $text"));
+    }
+}
