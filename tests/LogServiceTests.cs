@@ -64,4 +64,21 @@ public class LogServiceTests
         Assert.Contains("second " + id, current);
         Assert.DoesNotContain("first " + id, current);
     }
+
+    [Fact]
+    public async Task SignedInErrorsReachTheServerAndWarningsDoNot()
+    {
+        var (server, url) = TestSetup.StartServer();
+        using var _ = server;
+        var id = Guid.NewGuid().ToString("N");
+        LogService.Config = new ConfigService { ServerUrl = url, AccessKey = "key" };
+        try
+        {
+            LogService.Warn("warn " + id);
+            LogService.Error("error " + id);
+            Assert.True(await TestSetup.Eventually(() => server.Errors.Any(b => b.Contains("error " + id))));
+            Assert.DoesNotContain(server.Errors, b => b.Contains("warn " + id));
+        }
+        finally { LogService.Config = null; }
+    }
 }

@@ -1,4 +1,7 @@
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using StandIn;
 
 // The services keep process-wide state (log buffer, caches, environment), so tests run one at a time.
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -27,4 +30,23 @@ internal static class TestSetup
 
     /// <summary>A new empty folder under the run's temp folder.</summary>
     public static string NewDir() => Directory.CreateDirectory(Path.Combine(Root, Guid.NewGuid().ToString("N"))).FullName;
+
+    /// <summary>The server stand-in on a free loopback port (and on the service pipe when asked); Url has no trailing "/".</summary>
+    public static (StandInServer Server, string Url) StartServer(string? pipeName = null)
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        var url = $"http://localhost:{((IPEndPoint)probe.LocalEndpoint).Port}";
+        probe.Stop();
+        var server = new StandInServer(url + "/", pipeName);
+        server.Start();
+        return (server, url);
+    }
+
+    /// <summary>Polls until the condition holds or five seconds pass.</summary>
+    public static async Task<bool> Eventually(Func<bool> condition)
+    {
+        for (int i = 0; i < 100 && !condition(); i++) await Task.Delay(50);
+        return condition();
+    }
 }

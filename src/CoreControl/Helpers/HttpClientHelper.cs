@@ -18,6 +18,7 @@ public static class HttpClientHelper
     {
         // Creates a fresh client on each call and disposes it when the method returns.
         using var http = AiHttpClientFactory.Create();
+        http.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
         var req = new HttpRequestMessage(HttpMethod.Post, url)
         {
             Content = new StringContent(jsonBody, Encoding.UTF8, "application/json")
@@ -36,6 +37,7 @@ public static class HttpClientHelper
     public static async Task<string> GetJsonAsync(string url, string accessKey, int timeoutSeconds = 10)
     {
         using var http = AiHttpClientFactory.Create();
+        http.Timeout = TimeSpan.FromSeconds(timeoutSeconds);
         var req = new HttpRequestMessage(HttpMethod.Get, url);
         req.Headers.Add("Authorization", "Bearer " + accessKey);
         var response = await http.SendAsync(req);
