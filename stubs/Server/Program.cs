@@ -21,7 +21,7 @@ public sealed class StandInServer : IDisposable
     public record Account(string Email, string Password, string Name, double Credits);
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
-    private readonly HttpListener? _http;
+    private readonly HttpListener _http = new();
     private readonly string? _pipeName;
     private readonly List<Account> _accounts;
     private readonly ConcurrentDictionary<string, Account> _tokens = new();
@@ -38,17 +38,13 @@ public sealed class StandInServer : IDisposable
     /// <summary>Bodies received at POST /config/engine-refusal.</summary>
     public ConcurrentQueue<string> Refusals { get; } = new();
 
-    /// <summary>Serves HTTP on url (a prefix ending in "/") and the pipe pipeName; a null one is not served.</summary>
-    public StandInServer(string? url, string? pipeName, string? accountsFile = null)
+    /// <summary>Serves HTTP on url (a prefix ending in "/") and, unless it is null, the pipe pipeName.</summary>
+    public StandInServer(string url, string? pipeName)
     {
         _accounts = JsonSerializer.Deserialize<List<Account>>(
-            File.ReadAllText(accountsFile ?? Path.Combine(AppContext.BaseDirectory, "accounts.json")), Json)!;
+            File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "accounts.json")), Json)!;
         _pipeName = pipeName;
-        if (url != null)
-        {
-            _http = new HttpListener();
-            _http.Prefixes.Add(url);
-        }
+        _http.Prefixes.Add(url);
     }
 
     public static async Task Main(string[] args)
@@ -65,18 +61,15 @@ public sealed class StandInServer : IDisposable
 
     public void Start()
     {
-        if (_http != null)
-        {
-            _http.Start();
-            _ = Task.Run(ServeHttpAsync);
-        }
+        _http.Start();
+        _ = Task.Run(ServeHttpAsync);
         if (_pipeName != null) _ = Task.Run(ServePipeAsync);
     }
 
     public void Dispose()
     {
         _stop.Cancel();
-        _http?.Close();
+        _http.Close();
     }
 
     private async Task ServeHttpAsync()
@@ -84,7 +77,7 @@ public sealed class StandInServer : IDisposable
         while (!_stop.IsCancellationRequested)
         {
             HttpListenerContext ctx;
-            try { ctx = await _http!.GetContextAsync(); }
+            try { ctx = await _http.GetContextAsync(); }
             catch (Exception) { return; }
             _ = Task.Run(() => AnswerHttpAsync(ctx));
         }
