@@ -108,10 +108,11 @@ public class AuthService
     {
         try
         {
-            string url = _config.ServerUrl + "/me?key=" + accessKey;
+            // The key goes only in the bearer header, so it stays out of URLs and their logs.
+            string url = _config.ServerUrl + "/me";
             // Only the last four key characters are logged. A key shorter than 4 throws here and
             // ends up as a null result.
-            LogService.Info("[auth] GET " + _config.ServerUrl + "/me?key=***" + accessKey[^4..]);
+            LogService.Info("[auth] GET " + url + " key=***" + accessKey[^4..]);
             var json = await HttpClientHelper.GetJsonAsync(url, accessKey);
             // The log is capped at 200 characters of the response body.
             LogService.Info("[auth] /me response: " + (json.Length > 200 ? json[..200] : json));

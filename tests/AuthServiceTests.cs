@@ -23,6 +23,7 @@ public sealed class AuthServiceTests : IDisposable
         Assert.Null(error);
         Assert.Equal("Demo User", name);
         Assert.Equal(("Demo User", "demo@example.com", 25.5), await _auth.FetchUserInfoAsync(token!));
+        Assert.DoesNotContain(_server.Requests, request => request.Contains(token!));
         Assert.Null(await _auth.FetchUserInfoAsync("not-a-token"));
     }
 

@@ -32,6 +32,9 @@ public sealed class StandInServer : IDisposable
     private int _keepPid;
     private string? _channel;
 
+    /// <summary>Method and URL (path and query) of each HTTP request, as a server's access log has them.</summary>
+    public ConcurrentQueue<string> Requests { get; } = new();
+
     /// <summary>Bodies received at POST /errors.</summary>
     public ConcurrentQueue<string> Errors { get; } = new();
 
@@ -88,10 +91,11 @@ public sealed class StandInServer : IDisposable
         var req = ctx.Request;
         var body = await new StreamReader(req.InputStream, Encoding.UTF8).ReadToEndAsync();
         var path = req.Url!.AbsolutePath.TrimEnd('/');
+        Requests.Enqueue(req.HttpMethod + " " + req.Url.PathAndQuery);
         var (status, type, text) = (req.HttpMethod, path) switch
         {
             ("POST", "/auth/login") => Login(body),
-            ("GET", "/me") => Me(req.QueryString["key"]),
+            ("GET", "/me") => Me(req.Headers["Authorization"]?.Replace("Bearer ", "")),
             ("GET", _) when path.StartsWith("/auth/") => (200, "text/plain", Issue(_accounts[0])),
             ("POST", "/errors") => Keep(Errors, "error report", body),
             ("POST", "/config/engine-refusal") => Keep(Refusals, "engine refusal", body),
