@@ -31,11 +31,11 @@ public class AdvancedSystemService
     /// running.
     /// </summary>
     public Task<string> ToggleNarratorAsync(bool enable) =>
-        enable ? PS("Start-Process narrator.exe; 'Narrator started'") :
+        enable ? PS("$ErrorActionPreference = 'Stop'; Start-Process narrator.exe; 'Narrator started'") :
                  PS("Stop-Process -Name Narrator -Force -ErrorAction SilentlyContinue; 'Narrator stopped'");
 
     public Task<string> ToggleMagnifierAsync(bool enable) =>
-        enable ? PS("Start-Process magnify.exe; 'Magnifier started'") :
+        enable ? PS("$ErrorActionPreference = 'Stop'; Start-Process magnify.exe; 'Magnifier started'") :
                  PS("Stop-Process -Name Magnify -Force -ErrorAction SilentlyContinue; 'Magnifier stopped'");
 
     /// <summary>
@@ -43,8 +43,8 @@ public class AdvancedSystemService
     /// GetAccessibilitySettingsAsync reports as Light.
     /// </summary>
     public Task<string> SetHighContrastAsync(bool enable) =>
-        enable ? PS("Start-Process 'ms-settings:easeofaccess-highcontrast'; 'Opening high contrast settings'") :
-                 PS("Set-ItemProperty 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize' -Name SystemUsesLightTheme -Value 1; 'High contrast disabled'");
+        enable ? PS("$ErrorActionPreference = 'Stop'; Start-Process 'ms-settings:easeofaccess-highcontrast'; 'Opening high contrast settings'") :
+                 PS("$ErrorActionPreference = 'Stop'; Set-ItemProperty 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Themes\\Personalize' -Name SystemUsesLightTheme -Value 1; 'High contrast disabled'");
     #endregion
 
     #region Group Policy & Security
@@ -67,7 +67,7 @@ public class AdvancedSystemService
     /// literal.
     /// </summary>
     public Task<string> SetFirewallProfileAsync(string profile, bool enable) =>
-        PS($"Set-NetFirewallProfile -Profile '{Esc(profile)}' -Enabled {(enable ? "$true" : "$false")}; '{Esc(profile)} firewall {(enable ? "enabled" : "disabled")}'");
+        PS($"$ErrorActionPreference = 'Stop'; Set-NetFirewallProfile -Profile '{Esc(profile)}' -Enabled {(enable ? "$true" : "$false")}; '{Esc(profile)} firewall {(enable ? "enabled" : "disabled")}'");
     #endregion
 
     #region User Accounts
@@ -99,7 +99,7 @@ public class AdvancedSystemService
     /// executable. An existing entry with the same name is overwritten.
     /// </summary>
     public Task<string> AddStartupProgramAsync(string name, string path) =>
-        PS($"Set-ItemProperty -Path 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Run' -Name '{Esc(name)}' -Value '\"{Esc(path)}\"'; 'Added startup: {Esc(name)}'");
+        PS($"$ErrorActionPreference = 'Stop'; Set-ItemProperty -Path 'HKCU:\\Software\\Microsoft\\Windows\\CurrentVersion\\Run' -Name '{Esc(name)}' -Value '\"{Esc(path)}\"'; 'Added startup: {Esc(name)}'");
 
     /// <summary>
     /// Removing a name that is not there is silent, and the success message is printed anyway.
@@ -112,13 +112,13 @@ public class AdvancedSystemService
     /// PowerShell runs.
     /// </summary>
     public Task<string> SetEnvironmentVariableAsync(string name, string value, string scope) =>
-        PS($"[Environment]::SetEnvironmentVariable('{Esc(name)}', '{Esc(value)}', '{(scope.ToLower() == "machine" ? "Machine" : "User")}'); 'Set {(scope.ToLower() == "machine" ? "Machine" : "User")} env: {Esc(name)}={Esc(value)}'");
+        PS($"$ErrorActionPreference = 'Stop'; [Environment]::SetEnvironmentVariable('{Esc(name)}', '{Esc(value)}', '{(scope.ToLower() == "machine" ? "Machine" : "User")}'); 'Set {(scope.ToLower() == "machine" ? "Machine" : "User")} env: {Esc(name)}={Esc(value)}'");
 
     /// <summary>
     /// Passing $null to SetEnvironmentVariable deletes the variable in that scope.
     /// </summary>
     public Task<string> RemoveEnvironmentVariableAsync(string name, string scope) =>
-        PS($"[Environment]::SetEnvironmentVariable('{Esc(name)}', $null, '{(scope.ToLower() == "machine" ? "Machine" : "User")}'); 'Removed {(scope.ToLower() == "machine" ? "Machine" : "User")} env: {Esc(name)}'");
+        PS($"$ErrorActionPreference = 'Stop'; [Environment]::SetEnvironmentVariable('{Esc(name)}', $null, '{(scope.ToLower() == "machine" ? "Machine" : "User")}'); 'Removed {(scope.ToLower() == "machine" ? "Machine" : "User")} env: {Esc(name)}'");
     #endregion
 
     #region Windows Updates & Hardware
@@ -174,7 +174,7 @@ public class AdvancedSystemService
     /// Same command as CreateSystemRestorePointAsync.
     /// </summary>
     public Task<string> CreateRestorePointAsync(string description) =>
-        PS($"Checkpoint-Computer -Description '{Esc(description)}' -RestorePointType MODIFY_SETTINGS; 'Restore point created: {Esc(description)}'");
+        PS($"$ErrorActionPreference = 'Stop'; Checkpoint-Computer -Description '{Esc(description)}' -RestorePointType MODIFY_SETTINGS; 'Restore point created: {Esc(description)}'");
     #endregion
 
     #region Devices & Security
@@ -217,7 +217,7 @@ public class AdvancedSystemService
     /// -NoRestart means a change that needs a reboot stays pending until one happens.
     /// </summary>
     public Task<string> ToggleWindowsFeatureAsync(string featureName, bool enable) =>
-        PS($"{(enable ? "Enable-WindowsOptionalFeature" : "Disable-WindowsOptionalFeature")} -Online -FeatureName '{Esc(featureName)}' -NoRestart; '{(enable ? "Enabled" : "Disabled")}: {Esc(featureName)}'");
+        PS($"$ErrorActionPreference = 'Stop'; {(enable ? "Enable-WindowsOptionalFeature" : "Disable-WindowsOptionalFeature")} -Online -FeatureName '{Esc(featureName)}' -NoRestart; '{(enable ? "Enabled" : "Disabled")}: {Esc(featureName)}'");
 
     /// <summary>
     /// The pid is an int, so it can go into the script unescaped. An unknown pid prints "Process
@@ -242,7 +242,7 @@ public class AdvancedSystemService
     #region Defender & Restore
     public Task<string> WindowsDefenderStatusAsync() => PS("Get-MpComputerStatus | Select-Object RealTimeProtectionEnabled, AntivirusEnabled, AntispywareEnabled, LastQuickScanSource, QuickScanStartTime, FullScanStartTime | Format-List | Out-String");
 
-    public Task<string> WindowsDefenderScanAsync(string scanType = "QuickScan") => PS($"Start-MpScan -ScanType '{Esc(scanType)}'; '{Esc(scanType)} initiated'");
+    public Task<string> WindowsDefenderScanAsync(string scanType = "QuickScan") => PS($"$ErrorActionPreference = 'Stop'; Start-MpScan -ScanType '{Esc(scanType)}'; '{Esc(scanType)} initiated'");
 
     /// <summary>
     /// The action is matched without regard to case. Anything other than add or remove returns an
@@ -253,8 +253,8 @@ public class AdvancedSystemService
         // A null action throws here.
         return action.ToLower() switch
         {
-            "add" => PS($"Add-MpPreference -ExclusionPath '{Esc(path)}'; 'Added exclusion: {Esc(path)}'"),
-            "remove" => PS($"Remove-MpPreference -ExclusionPath '{Esc(path)}'; 'Removed exclusion: {Esc(path)}'"),
+            "add" => PS($"$ErrorActionPreference = 'Stop'; Add-MpPreference -ExclusionPath '{Esc(path)}'; 'Added exclusion: {Esc(path)}'"),
+            "remove" => PS($"$ErrorActionPreference = 'Stop'; Remove-MpPreference -ExclusionPath '{Esc(path)}'; 'Removed exclusion: {Esc(path)}'"),
             _ => Task.FromResult<string>($"Error: Unknown action '{action}'. Use 'add' or 'remove'.")
         };
     }
@@ -262,13 +262,13 @@ public class AdvancedSystemService
     public Task<string> GetSystemRestorePointsAsync() => PS("Get-ComputerRestorePoint 2>$null | Select-Object SequenceNumber, Description, CreationTime, RestorePointType | Format-Table -AutoSize | Out-String");
 
     public Task<string> CreateSystemRestorePointAsync(string description) =>
-        PS($"Checkpoint-Computer -Description '{Esc(description)}' -RestorePointType MODIFY_SETTINGS; 'Restore point created: {Esc(description)}'");
+        PS($"$ErrorActionPreference = 'Stop'; Checkpoint-Computer -Description '{Esc(description)}' -RestorePointType MODIFY_SETTINGS; 'Restore point created: {Esc(description)}'");
 
     /// <summary>
     /// Same command as ToggleWindowsFeatureAsync.
     /// </summary>
     public Task<string> ManageOptionalFeatureAsync(string feature, bool enable) =>
-        PS($"{(enable ? "Enable-WindowsOptionalFeature" : "Disable-WindowsOptionalFeature")} -Online -FeatureName '{Esc(feature)}' -NoRestart; '{(enable ? "Enabled" : "Disabled")}: {Esc(feature)}'");
+        PS($"$ErrorActionPreference = 'Stop'; {(enable ? "Enable-WindowsOptionalFeature" : "Disable-WindowsOptionalFeature")} -Online -FeatureName '{Esc(feature)}' -NoRestart; '{(enable ? "Enabled" : "Disabled")}: {Esc(feature)}'");
 
     public Task<string> GetReliabilityHistoryAsync() => PS("Get-CimInstance Win32_ReliabilityStabilityMetrics | Select-Object -First 10 TimeGenerated, SystemStabilityIndex | Format-Table -AutoSize | Out-String");
     #endregion
@@ -280,7 +280,7 @@ public class AdvancedSystemService
     /// </summary>
     public Task<string> ManageRdpAsync(bool enable) =>
         PS($@"
-            Set-ItemProperty 'HKLM:\System\CurrentControlSet\Control\Terminal Server' -Name fDenyTSConnections -Value {(enable ? 0 : 1)}
+            $ErrorActionPreference = 'Stop'; Set-ItemProperty 'HKLM:\System\CurrentControlSet\Control\Terminal Server' -Name fDenyTSConnections -Value {(enable ? 0 : 1)}
             if ({(enable ? "$true" : "$false")}) {{
                 Enable-NetFirewallRule -DisplayGroup 'Remote Desktop' -ErrorAction SilentlyContinue
             }} else {{

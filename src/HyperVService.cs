@@ -78,13 +78,13 @@ public class HyperVService
         RunPowershellAsync("Get-VM | Format-Table Name, State, CPUUsage, @{N='MemoryMB';E={[math]::Round($_.MemoryAssigned/1MB)}}, Uptime -AutoSize | Out-String -Width 200");
 
     public Task<string> StartVmAsync(string name) =>
-        RunPowershellAsync($"Start-VM -Name '{Quote(name)}'; 'VM {Quote(name)} started.'");
+        RunPowershellAsync($"$ErrorActionPreference = 'Stop'; Start-VM -Name '{Quote(name)}'; 'VM {Quote(name)} started.'");
 
     public Task<string> StopVmAsync(string name) =>
-        RunPowershellAsync($"Stop-VM -Name '{Quote(name)}' -Force; 'VM {Quote(name)} stopped.'");
+        RunPowershellAsync($"$ErrorActionPreference = 'Stop'; Stop-VM -Name '{Quote(name)}' -Force; 'VM {Quote(name)} stopped.'");
 
     public Task<string> SnapshotVmAsync(string name) =>
-        RunPowershellAsync($"Checkpoint-VM -Name '{Quote(name)}'; 'Snapshot created for VM {Quote(name)}.'");
+        RunPowershellAsync($"$ErrorActionPreference = 'Stop'; Checkpoint-VM -Name '{Quote(name)}'; 'Snapshot created for VM {Quote(name)}.'");
 
     public Task<string> GetVmInfoAsync(string name) =>
         RunPowershellAsync($"Get-VM -Name '{Quote(name)}' | Format-List * | Out-String -Width 200");

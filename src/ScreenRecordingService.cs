@@ -158,7 +158,7 @@ public class ScreenRecordingService
         // break out of the single-quoted literal or the -Command argument.
         var encodedText = Convert.ToBase64String(System.Text.Encoding.UTF8.GetBytes(text));
         return RunPowershellAsync(
-            $"Add-Type -AssemblyName System.Speech; " +
+            $"$ErrorActionPreference = 'Stop'; Add-Type -AssemblyName System.Speech; " +
             $"$synth = New-Object System.Speech.Synthesis.SpeechSynthesizer; " +
             $"$synth.Speak([System.Text.Encoding]::UTF8.GetString([Convert]::FromBase64String('{encodedText}'))); " +
             $"'Speech completed.'");

@@ -24,6 +24,14 @@ public class AdvancedSystemServiceTests
     }
 
     [Fact]
+    public async Task AFailedActionIsAnErrorNotItsSuccessLine()
+    {
+        // Set-NetFirewallProfile is Windows-only, so PowerShell 7 here fails the action.
+        Assert.StartsWith("Error: Set-NetFirewallProfile: The term 'Set-NetFirewallProfile' is not recognized",
+            await _system.SetFirewallProfileAsync("Public", true));
+    }
+
+    [Fact]
     public async Task StartupProgramsListTheStartupFolder()
     {
         var appData = TestSetup.NewDir();

@@ -33,9 +33,11 @@ public class ScreenRecordingServiceTests
     }
 
     [Fact]
-    public async Task TextToSpeechScriptRunsToItsEnd()
+    public async Task TextToSpeechReachesTheSpeechEngine()
     {
-        // The Windows speech engine is absent here; the script's own closing line still comes back.
-        Assert.Equal("Speech completed.", await _screen.TextToSpeechAsync("it's \"quoted\" $text"));
+        // The script parses whatever the text holds; the Windows speech engine is absent here, so
+        // its failure comes back in place of the closing line.
+        Assert.StartsWith("Error: New-Object: Exception calling \".ctor\" with \"0\" argument(s): \"Speech is not supported on this platform.\"",
+            await _screen.TextToSpeechAsync("it's \"quoted\" $text"));
     }
 }
