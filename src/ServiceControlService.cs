@@ -6,8 +6,8 @@ public class ServiceControlService
 {
     public Task<string> ListServicesAsync(string? filter = null)
     {
-        // The controllers returned here are never disposed; each holds a service handle until
-        // finalized.
+        // The controllers returned here are disposed once the list is written; each holds a
+        // service handle until then.
         var services = ServiceController.GetServices();
         var sb = new System.Text.StringBuilder();
         sb.AppendLine($"{"Name",-40} {"Display Name",-45} {"Status",-12} {"StartType"}");
@@ -38,6 +38,7 @@ public class ServiceControlService
 
         // filtered is a lazy Where query, so Count() enumerates it a second time.
         sb.AppendLine($"\nTotal: {services.Length} services" + (filter != null ? $" ({filtered.Count()} matching)" : ""));
+        foreach (var svc in services) svc.Dispose();
         return Task.FromResult(sb.ToString().TrimEnd());
     }
 
@@ -45,7 +46,7 @@ public class ServiceControlService
     {
         try
         {
-            var sc = new ServiceController(serviceName);
+            using var sc = new ServiceController(serviceName);
             if (sc.Status == ServiceControllerStatus.Running)
                 return Task.FromResult($"Service '{serviceName}' is already running.");
             sc.Start();
@@ -61,7 +62,7 @@ public class ServiceControlService
     {
         try
         {
-            var sc = new ServiceController(serviceName);
+            using var sc = new ServiceController(serviceName);
             if (sc.Status == ServiceControllerStatus.Stopped)
                 return Task.FromResult($"Service '{serviceName}' is already stopped.");
             sc.Stop();
@@ -75,7 +76,7 @@ public class ServiceControlService
     {
         try
         {
-            var sc = new ServiceController(serviceName);
+            using var sc = new ServiceController(serviceName);
             // Only a Running service is stopped first; a service in a pending or paused state goes
             // straight to Start, which may throw.
             if (sc.Status == ServiceControllerStatus.Running)
@@ -93,7 +94,7 @@ public class ServiceControlService
     {
         try
         {
-            var sc = new ServiceController(serviceName);
+            using var sc = new ServiceController(serviceName);
             var sb = new System.Text.StringBuilder();
             sb.AppendLine($"Service: {sc.ServiceName}");
             sb.AppendLine($"Display Name: {sc.DisplayName}");
@@ -108,6 +109,7 @@ public class ServiceControlService
             {
                 sb.AppendLine("\nDependent Services:");
                 foreach (var d in dependents) sb.AppendLine($"  {d.ServiceName} ({d.Status})");
+                foreach (var d in dependents) d.Dispose();
             }
             return Task.FromResult(sb.ToString().TrimEnd());
         }
