@@ -49,9 +49,15 @@ public class ScreenRecordingService
                          "-c:v", "libx264", "-preset", "ultrafast", "-y", _currentOutputPath })
                 psi.ArgumentList.Add(arg);
 
+            // An ffmpeg that exited without a stop is released before its place is taken.
+            _recordingProcess?.Dispose();
             _recordingProcess = Process.Start(psi);
             if (_recordingProcess == null)
                 return Task.FromResult("Error: Failed to start ffmpeg. Is ffmpeg installed and in PATH?");
+            // Both output streams are drained in the background, so ffmpeg's progress lines cannot
+            // fill a pipe and stall a long recording.
+            _recordingProcess.BeginOutputReadLine();
+            _recordingProcess.BeginErrorReadLine();
 
             return Task.FromResult($"Screen recording started. Output: {_currentOutputPath}\nUse StopScreenRecording to finish.");
         }

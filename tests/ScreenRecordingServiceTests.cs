@@ -1,3 +1,5 @@
+using System.Diagnostics;
+
 namespace CoreControl.Tests;
 
 /// <summary>Runs Debian's ffmpeg through stubs/ffmpeg, which stands in for the desktop grab.</summary>
@@ -17,6 +19,20 @@ public class ScreenRecordingServiceTests
         Assert.StartsWith($"Recording saved: {output} (", await _screen.StopScreenRecordingAsync());
         Assert.True(new FileInfo(output).Length > 0);
         Assert.Equal("Error: No active recording to stop.", await _screen.StopScreenRecordingAsync());
+    }
+
+    [Fact]
+    public async Task ALongRecordingStillStopsOnItsQuitKey()
+    {
+        // ffmpeg's progress lines fill an unread 64 KB pipe in about five and a half minutes; a
+        // stalled ffmpeg misses the "q", is killed after 10 s and leaves an unplayable file.
+        var output = Path.Combine(_dir, "long.mp4");
+        await _screen.StartScreenRecordingAsync(output);
+        await Task.Delay(TimeSpan.FromMinutes(6.5));
+
+        var stopping = Stopwatch.StartNew();
+        Assert.StartsWith($"Recording saved: {output} (", await _screen.StopScreenRecordingAsync());
+        Assert.True(stopping.Elapsed < TimeSpan.FromSeconds(9), $"stop took {stopping.Elapsed}");
     }
 
     [Fact]
