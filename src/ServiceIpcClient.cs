@@ -6,8 +6,8 @@ using System.Text.Json;
 namespace CoreControl.Services;
 
 /// <summary>
-/// Client side of the named-pipe IPC with the sidecar service (#200, Phase 2:
-/// the user's interactive Support.WPF talks to the service over
+/// Client side of the named-pipe IPC with the sidecar service (the user's
+/// interactive Support.WPF talks to the service over
 /// `\\.\pipe\&lt;BrandConfig.ServicePipeName&gt;`).
 ///
 /// Wire protocol mirrors <c>src/CoreControl.Service/ServicePipeServer.cs</c>:
@@ -109,7 +109,7 @@ public static class ServiceIpcClient
     public static Task<JsonElement?> BeginTrustedUpdateAsync(string channel, CancellationToken ct = default)
         => SendAsync("begin_trusted_update", new { channel }, ct, responseTimeout: TimeSpan.FromMinutes(15));
 
-    /// <summary>Phase 2: ALRATRA.Support.exe sends pairing intent to the service.</summary>
+    /// <summary>ALRATRA.Support.exe sends pairing intent to the service.</summary>
     public static Task<JsonElement?> ClaimCredentialsAsync(
         string accessKey, string deviceId, string serverUrl,
         string? ownerSid = null, CancellationToken ct = default)
@@ -124,11 +124,11 @@ public static class ServiceIpcClient
         return SendAsync("claim_credentials", payload, ct);
     }
 
-    /// <summary>Phase 2: ALRATRA.Support.exe requests the service re-evaluate spawning the mesh sidecar.</summary>
+    /// <summary>ALRATRA.Support.exe requests the service re-evaluate spawning the mesh sidecar.</summary>
     public static Task<JsonElement?> SpawnMeshSidecarAsync(CancellationToken ct = default)
         => SendAsync("spawn_mesh_sidecar", null, ct);
 
-    /// <summary>Phase 2: just before launching the mesh sidecar, kill any
+    /// <summary>Just before launching the mesh sidecar, kill any
     /// orphan a crashed prior service instance left behind, so the new launch isn't
     /// refused by the single-instance guard. Best-effort — never throws; returns null
     /// if the service is unreachable.</summary>
