@@ -135,7 +135,7 @@ public class AudioService
             // the script literal. Null is encoded as empty, which matches every playback device
             // through the wildcard.
             string encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(deviceName ?? ""));
-            var ps = await RunPowerShellAsync($@"
+            return await RunPowerShellAsync($@"
                 $ErrorActionPreference = 'Stop'
                 $name = [System.Text.Encoding]::UTF8.GetString([System.Convert]::FromBase64String('{encodedName}'))
                 if (-not (Get-Module -ListAvailable AudioDeviceCmdlets)) {{
@@ -151,7 +151,6 @@ public class AudioService
                     Get-AudioDevice -List | Where-Object {{ $_.Type -eq 'Playback' }} | ForEach-Object {{ ""  $($_.Name)"" }}
                 }}
             ", 30000);
-            return ps;
         }
         catch (Exception ex) { return "Error setting default audio device: " + ex.Message; }
     }
@@ -164,7 +163,7 @@ public class AudioService
             // This has the same Base64 handling as the playback variant, so the name can't escape
             // the script string.
             string encodedName = Convert.ToBase64String(Encoding.UTF8.GetBytes(deviceName ?? ""));
-            var ps = await RunPowerShellAsync($@"
+            return await RunPowerShellAsync($@"
                 $ErrorActionPreference = 'Stop'
                 $name = [System.Text.Encoding]::UTF8.GetString([System.Convert]::FromBase64String('{encodedName}'))
                 if (-not (Get-Module -ListAvailable AudioDeviceCmdlets)) {{
@@ -180,7 +179,6 @@ public class AudioService
                     Get-AudioDevice -List | Where-Object {{ $_.Type -eq 'Recording' }} | ForEach-Object {{ ""  $($_.Name)"" }}
                 }}
             ", 30000);
-            return ps;
         }
         catch (Exception ex) { return "Error setting default recording device: " + ex.Message; }
     }
