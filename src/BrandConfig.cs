@@ -21,7 +21,7 @@ public static class BrandConfig
         {
             // The first non-blank metadata value with a matching key wins; a blank value falls
             // through to the default.
-            foreach (var attr in typeof(BrandConfig).Assembly.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>())
+            foreach (var attr in typeof(BrandConfig).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
                 if (attr.Key == key && !string.IsNullOrWhiteSpace(attr.Value))
                     return attr.Value!;
         }

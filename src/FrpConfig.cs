@@ -14,8 +14,8 @@ public static class FrpConfig
     {
         get
         {
-            var asm = System.Reflection.Assembly.GetExecutingAssembly();
-            foreach (var attr in asm.GetCustomAttributes<System.Reflection.AssemblyMetadataAttribute>())
+            var asm = Assembly.GetExecutingAssembly();
+            foreach (var attr in asm.GetCustomAttributes<AssemblyMetadataAttribute>())
             {
                 // Only the first metadata entry keyed "FrpToken" with a non-empty value is used;
                 // otherwise the placeholder default comes back.
